@@ -90,13 +90,13 @@ namespace SoundBreak
         {
             foreach (string valueName in src.GetValueNames())
             {
-                dst.SetValue(valueName, src.GetValue(valueName), src.GetValueKind(valueName));
+                dst.SetValue(valueName, src.GetValue(valueName, null, Microsoft.Win32.RegistryValueOptions.DoNotExpandEnvironmentNames), src.GetValueKind(valueName));
             }
             foreach (string subKeyName in src.GetSubKeyNames())
             {
                 using (var srcsubkey = src.OpenSubKey(subKeyName))
+                using (var dstsubkey = dst.CreateSubKey(subKeyName))
                 {
-                    var dstsubkey = dst.CreateSubKey(subKeyName);
                     CopyTo(srcsubkey, dstsubkey);
                 }
             }
@@ -125,7 +125,11 @@ namespace SoundBreak
 
                 var backupKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\SoundBreak\\Backup", true);
 
-                CopyTo(audioSettingsKey, backupKey); // kopier fra audioSettingsKey til backupKey
+                using (audioSettingsKey)
+                using (backupKey)
+                {
+                    CopyTo(audioSettingsKey, backupKey); // kopier fra audioSettingsKey til backupKey
+                }
             }
             catch (Exception)
             {
@@ -133,19 +137,28 @@ namespace SoundBreak
         }
 
         /// <summary>
-        /// Runs from the constructor and copies the last backup back over the live audio settings
-        /// at startup.
+        /// Runs from the constructor and, when the last lock had no unlock, copies its backup back
+        /// over the live audio settings at startup and clears the saved state.
         /// </summary>
         private void _restoreRegistrySettings()
         {
             try
             {
+                if (!Settings1.Default.StateSaved)
+                {
+                    return;
+                }
 
                 var audioSettingsKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Internet Explorer\\LowRegistry\\Audio\\PolicyConfig\\PropertyStore", true);
 
                 var backupKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("Software\\SoundBreak\\Backup");
 
-                CopyTo(backupKey, audioSettingsKey); // kopier fra backupKey til audioSettingsKey
+                using (audioSettingsKey)
+                using (backupKey)
+                {
+                    CopyTo(backupKey, audioSettingsKey); // kopier fra backupKey til audioSettingsKey
+                }
+                Settings1.Default.Reset();
             }
             catch (Exception)
             {

@@ -51,6 +51,8 @@ namespace SoundBreak.Tests
                 live.SetValue("text", "live");
                 live.SetValue("extra", "kept");
             }
+            // The last lock had no unlock, as when the program ended while the session was locked.
+            Settings1.Default.StateSaved = true;
 
             new LydKontroll();
 
@@ -62,6 +64,28 @@ namespace SoundBreak.Tests
                 Assert.Equal(new byte[] { 1, 2 }, live.OpenSubKey("device").GetValue("blob"));
                 Assert.Equal(RegistryValueKind.Binary, live.OpenSubKey("device").GetValueKind("blob"));
                 Assert.Equal("kept", live.GetValue("extra"));
+            }
+
+            // Once the backup is given back, or a lock had its unlock, the backup is stale and a
+            // start leaves later changes alone.
+            using (var live = Registry.CurrentUser.OpenSubKey(PropertyStore, true))
+            {
+                live.SetValue("text", "changed after start");
+            }
+            var lydKontroll = new LydKontroll();
+            lydKontroll.MuteAlle();
+            lydKontroll.UnmuteAlle();
+            using (var live = Registry.CurrentUser.OpenSubKey(PropertyStore, true))
+            {
+                Assert.Equal("changed after start", live.GetValue("text"));
+                live.SetValue("text", "changed after unlock");
+            }
+
+            new LydKontroll();
+
+            using (var live = Registry.CurrentUser.OpenSubKey(PropertyStore))
+            {
+                Assert.Equal("changed after unlock", live.GetValue("text"));
             }
         }
 
