@@ -167,26 +167,26 @@ namespace SoundBreak
 
         private static IEnumerable<AudioSessionControl> _getActiveSessions()
         {
-            List<AudioSessionControl> _activeSessions = new List<AudioSessionControl>();
+            List<AudioSessionControl> activeSessions = new List<AudioSessionControl>();
 
-            var defaultDevice = new MMDeviceEnumerator();
-            var mmcol = defaultDevice.EnumerateAudioEndPoints(EDataFlow.eRender, EDeviceState.DEVICE_STATE_ACTIVE);
+            var deviceEnumerator = new MMDeviceEnumerator();
+            var devices = deviceEnumerator.EnumerateAudioEndPoints(EDataFlow.eRender, EDeviceState.DEVICE_STATE_ACTIVE);
 
             // Sessions are gathered from every active output device, not only the default one.
-            for (int i = 0; i < mmcol.Count; i++)
+            for (int i = 0; i < devices.Count; i++)
             {
-                var device = mmcol[i];
+                var device = devices[i];
                 for (int j = 0; j < device.AudioSessionManager.Sessions.Count; j++)
                 {
                     var session = device.AudioSessionManager.Sessions[j];
                     if (session.State != AudioSessionState.AudioSessionStateExpired)
                     {
-                        _activeSessions.Add(session);
+                        activeSessions.Add(session);
                     }
                 }
             }
 
-            return _activeSessions;
+            return activeSessions;
         }
     }
 }
