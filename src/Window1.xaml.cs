@@ -1,4 +1,3 @@
-using CoreAudioApi;
 using Microsoft.Win32;
 using System.Windows;
 
