@@ -14,15 +14,11 @@ namespace CoreAudioApi
 
     public enum EDeviceState
     {
-        DEVICE_STATE_ACTIVE = 1,
-        DEVICE_STATE_DISABLED = 2,
-        DEVICE_STATE_NOTPRESENT = 4,
-        DEVICE_STATE_UNPLUGGED = 8
+        DEVICE_STATE_ACTIVE = 1
     }
 
     public enum AudioSessionState
     {
-        AudioSessionStateInactive,
         AudioSessionStateActive,
         AudioSessionStateExpired
     }
